@@ -1,0 +1,21 @@
+#nullable enable
+// Sprinkler/PlacementAttempt.cs
+//
+// Per-candidate record of a sprinkler placement attempt.
+//
+// Dependencies:  Autodesk.Revit.DB (XYZ)
+#pragma warning disable SA1649
+namespace RvtToCAD.Sprinkler
+{
+    using Autodesk.Revit.DB;
+
+    /// <summary>
+    /// Result of attempting a single sprinkler insertion: the candidate point,
+    /// whether it succeeded, and the human-readable reason.
+    /// </summary>
+    internal readonly record struct PlacementAttempt(
+        XYZ Point,
+        bool Success,
+        string Reason);
+}
+#pragma warning restore SA1649
