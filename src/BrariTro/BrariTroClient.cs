@@ -168,7 +168,11 @@ internal sealed class BrariTroClient : IDisposable
         var storagePath = destination.StoragePath(projectId, floorId, fileId);
         var fileSize = new FileInfo(localPath).Length;
 
+#if NETFRAMEWORK
+        using (var file = File.OpenRead(localPath))
+#else
         await using (var file = File.OpenRead(localPath))
+#endif
         {
             // `x-upsert: false` so an existing object at the same path is not replaced.
             using var request = new HttpRequestMessage(

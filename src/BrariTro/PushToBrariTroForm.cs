@@ -94,7 +94,9 @@ internal sealed class PushToBrariTroForm : Form
         _search = new TextBox
         {
             Dock = DockStyle.Fill,
+#if !NETFRAMEWORK
             PlaceholderText = "Search projects",
+#endif
             Margin = new Padding(0, 0, 0, 4),
         };
         _search.TextChanged += (_, _) => FillProjectList();
@@ -219,7 +221,9 @@ internal sealed class PushToBrariTroForm : Form
             Dock = DockStyle.Fill,
             Multiline = true,
             Height = 54,
+#if !NETFRAMEWORK
             PlaceholderText = "Optional — shown with this revision in BrariTro",
+#endif
         };
         nameRow.Controls.Add(_notes, 1, 1);
         table.Controls.Add(nameRow);
