@@ -5,8 +5,9 @@ namespace RvtToCAD.BrariTro;
 /// </summary>
 internal static class BrariTroConfig
 {
-    /// <summary>Supabase project origin.</summary>
-    internal const string SupabaseUrl = "https://backend.field-service.example";
+    /// <summary>Supabase project origin; the BRARITRO_SUPABASE_URL environment variable overrides it.</summary>
+    internal static readonly string SupabaseUrl = Environment.GetEnvironmentVariable("BRARITRO_SUPABASE_URL") is { Length: > 0 } url
+        ? url : "https://backend.field-service.example";
 
     /// <summary>
     /// Publishable client key (formerly "anon"). It names the project and lets the client start

@@ -64,7 +64,7 @@ internal static class MepDwgExportCoordinator
             uiApp.DialogBoxShowing += onDialog;
             try
             {
-                bool viewPlOk = true;
+                bool viewPlOk = Mep3dExporter.Export(doc, outputFolder, exportBaseName, plView, proPlanOptions);
                 bool viewIsoOk = doc.Export(outputFolder, exportBaseName, isoView, proIsoOptions);
                 return viewPlOk & viewIsoOk;
             }
