@@ -60,7 +60,13 @@ namespace RvtToCAD.BrariTro
             FormClosing += (_, e) =>
             {
                 // Ignore the close while running, allow it once the work is done.
+#if NETFRAMEWORK
+                // Mono's WinForms closes a modal form as soon as DialogResult is set, before RunAsync
+                // clears the flag, so a set result lets the close through.
+                if (_running && DialogResult == DialogResult.None) e.Cancel = true;
+#else
                 if (_running) e.Cancel = true;
+#endif
             };
         }
 
