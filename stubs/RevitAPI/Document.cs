@@ -276,6 +276,8 @@ namespace Autodesk.Revit.Creation
 
         private FamilyInstance Place(XYZ location, FamilySymbol symbol, ElementId levelId)
         {
+            if (location is null)
+                throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(location));
             if (!symbol.IsActive)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
             var instance = new FamilyInstance(_doc, _doc.NextId(), symbol, location, levelId)

@@ -23,6 +23,11 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentException(string message) : base(message) { }
     }
 
+    public class ArgumentNullException : ArgumentException
+    {
+        public ArgumentNullException(string parameter) : base($"The input argument \"{parameter}\" of function is null.") { }
+    }
+
     public class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException(string message) : base(message) { }
