@@ -203,6 +203,19 @@ app.MapDelete("/storage/v1/object/{bucket}/{**path}", (HttpContext context, stri
     }
 });
 
+// Supabase's folder listing: the objects under "prefix" in a bucket.
+app.MapPost("/storage/v1/object/list/{bucket}", async (HttpContext context, string bucket) =>
+{
+    var prefix = S((await JsonNode.ParseAsync(context.Request.Body))?["prefix"]).TrimEnd('/') + "/";
+    lock (gate)
+    {
+        if (StorageRefusal(context, bucket, prefix) is { } refusal) return refusal;
+        var start = bucket + "/" + prefix;
+        return Results.Json(new JsonArray(objects.Keys.Where(k => k.StartsWith(start))
+            .Select(k => (JsonNode)new JsonObject { ["name"] = k[start.Length..] }).ToArray()));
+    }
+});
+
 string[] editorRoles = ["admin", "project_manager", "designer"];
 
 app.MapPost("/rest/v1/rpc/{function}", async (HttpContext context, string function) =>
