@@ -103,23 +103,20 @@ app.Use(async (context, next) =>
     if (path.StartsWith("/rest/") || path.StartsWith("/storage/"))
     {
         var auth = context.Request.Headers.Authorization.ToString();
+        string? userId = null;
         lock (gate)
         {
-            if (!auth.StartsWith("Bearer ") || !accessTokens.TryGetValue(auth[7..], out var token) || token.Expires < DateTimeOffset.UtcNow)
-            {
-                context.Items["user"] = null;
-            }
-            else
-            {
-                context.Items["user"] = token.UserId;
-            }
+            if (auth.StartsWith("Bearer ") && accessTokens.TryGetValue(auth[7..], out var token) && token.Expires >= DateTimeOffset.UtcNow)
+                userId = token.UserId;
         }
 
-        if (context.Items["user"] is null)
+        if (userId is null)
         {
             await Error(401, "JWT expired", "PGRST301").ExecuteAsync(context);
             return;
         }
+
+        context.Items["user"] = userId;
     }
 
     await next();
