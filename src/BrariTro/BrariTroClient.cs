@@ -52,7 +52,9 @@ internal sealed class BrariTroClient : IDisposable
         var json = await ReadJsonAsync(response, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
-            var code = json?["error_code"]?.GetValue<string>() ?? json?["error"]?.GetValue<string>();
+            // A plain-text or array body has no error code and falls through to ErrorMessage.
+            var obj = json as JsonObject;
+            var code = obj?["error_code"]?.GetValue<string>() ?? obj?["error"]?.GetValue<string>();
             throw new BrariTroException(
                 code is "invalid_credentials" or "invalid_grant"
                     ? "Email or password is incorrect."

@@ -15,6 +15,7 @@ namespace RvtToCAD.BrariTro
             public string ProjectId { get; set; } = "";
             public string TabKey { get; set; } = "";
             // Revit level name → IxnoLio floor id.
+            [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
             public Dictionary<string, string> FloorByLevel { get; set; } = new(StringComparer.OrdinalIgnoreCase);
         }
 
@@ -22,9 +23,10 @@ namespace RvtToCAD.BrariTro
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RvtToCAD", "braritro-push.json");
 
         /// <summary>
-        /// Model keys compare case-insensitively, but a reloaded file uses the serializer's default
-        /// comparer, so lookups after Load are case-sensitive.
+        /// Model keys compare case-insensitively, also after Load: the file's entries are added to
+        /// these dictionaries rather than to new ones with the serializer's default comparer.
         /// </summary>
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
         public Dictionary<string, ModelPreference> Models { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
         internal static PushPreferences Load()

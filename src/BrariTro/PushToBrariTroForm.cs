@@ -30,6 +30,7 @@ internal sealed class PushToBrariTroForm : Form
     private readonly Button _push;
 
     private int _floorLoadVersion;
+    private bool _keepingProject;
 
     private IReadOnlyList<BrariTroProject> _allProjects = Array.Empty<BrariTroProject>();
     private readonly List<RadioButton> _destinations = [];
@@ -276,9 +277,11 @@ internal sealed class PushToBrariTroForm : Form
     private async Task StartAsync()
     {
         // If sign-in fails or is cancelled, the whole dialog closes with Cancel, so callers never
-        // see an OK result without a session.
+        // see an OK result without a session. A connection error stays open in the status line
+        // until the user cancels.
         if (!await EnsureSignedInAsync())
         {
+            if (_status.Text.Length > 0) return;
             DialogResult = DialogResult.Cancel;
             Close();
             return;
@@ -370,6 +373,7 @@ internal sealed class PushToBrariTroForm : Form
     {
         // When no id is passed, the current selection is kept across refills, so typing in the
         // search box doesn't drop a project that still matches.
+        var keeping = preferId == null;
         preferId ??= _projects.SelectedItems.Count > 0
             ? (_projects.SelectedItems[0].Tag as BrariTroProject)?.Id
             : null;
@@ -422,10 +426,13 @@ internal sealed class PushToBrariTroForm : Form
                     : "";
 
         // A remembered or still-matching project is reselected. A list with one entry is selected
-        // for the user. Either raises SelectedIndexChanged, which loads that project's floors.
+        // for the user. Either raises SelectedIndexChanged, which loads that project's floors,
+        // except for a still-matching project, which keeps its floors and the floor chosen.
         if (preferred != null)
         {
+            _keepingProject = keeping;
             preferred.Selected = true;
+            _keepingProject = false;
             preferred.EnsureVisible();
         }
         else if (_projects.Items.Count == 1)
@@ -446,7 +453,8 @@ internal sealed class PushToBrariTroForm : Form
         // SelectedIndexChanged also fires when the selection is cleared. Without a selected
         // project there is nothing to load, and the floor list keeps whatever the other paths left
         // in it.
-        if (_projects.SelectedItems.Count == 0
+        if (_keepingProject
+            || _projects.SelectedItems.Count == 0
             || _projects.SelectedItems[0].Tag is not BrariTroProject project)
         {
             return;

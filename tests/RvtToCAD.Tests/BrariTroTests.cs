@@ -1,6 +1,8 @@
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Windows.Forms;
 using RvtToCAD.BrariTro;
 using RvtToCAD.Export;
 
@@ -96,6 +98,30 @@ public class BrariTroTests
         Assert.True((await Assert.ThrowsAsync<BrariTroException>(() => client.GetProjectsAsync())).IsUnauthorized);
     }
 
+    [Fact]
+    public async Task TypingASearchThatStillMatchesKeepsTheProjectAndTheFloorChosen()
+    {
+        using var client = await SignedIn("designer@acme.example", "designer-pass");
+        OnUiThread(() =>
+        {
+            using var form = new PushToBrariTroForm(client, null, "Level 1", "plan.dwg");
+            form.Show();
+            var controls = Descendants(form).ToList();
+            var projects = controls.OfType<ListView>().Single();
+            var floors = controls.OfType<ComboBox>().Single();
+            Pump(() => projects.Items.Count > 0);
+            projects.Items.Cast<ListViewItem>().Single(i => i.Text.EndsWith("Harbor Tower")).Selected = true;
+            Pump(() => floors.SelectedItem is BrariTroFloor { Name: "Level 1" });
+            floors.SelectedItem = floors.Items.Cast<BrariTroFloor>().Single(f => f.Name == "Roof");
+
+            controls.OfType<TextBox>().First().Text = "Harb";
+            Pump(() => false, 500);
+
+            Assert.Equal("24-101 · Harbor Tower", Assert.Single(projects.SelectedItems.Cast<ListViewItem>()).Text);
+            Assert.Equal("Roof", (floors.SelectedItem as BrariTroFloor)?.Name);
+        });
+    }
+
     [Theory]
     [InlineData("  plan/A.DWG ", "plan_A.dwg")]
     [InlineData("Level 1.dwg.dwg", "Level 1.dwg.dwg")]
@@ -133,6 +159,36 @@ public class BrariTroTests
         await client.SignInAsync(email, password);
         return client;
     }
+
+    /// <summary>Runs a dialog test on its own thread with the WinForms context that the dialogs' awaits return to.</summary>
+    private static void OnUiThread(Action test)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try { test(); }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    /// <summary>Handles window messages and finished awaits until the condition holds or the time is up.</summary>
+    private static void Pump(Func<bool> done, int milliseconds = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static IEnumerable<Control> Descendants(Control control) =>
+        control.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 
     /// <summary>How many objects the stand-in holds under the prefix.</summary>
     private static async Task<int> ListAsync(BrariTroClient client, string bucket, string prefix)
