@@ -53,9 +53,12 @@ internal static class CadNaming
         if (string.IsNullOrEmpty(s))
             s = "RVT_EMPTY";
 
-        // Truncating to 200 characters can cut off the trailing id, so two long names may collide.
+        // Truncating to 200 characters keeps the trailing "_<id>", so two long names stay distinct.
         if (s.Length > MaxBlockNameLength)
-            s = s[..MaxBlockNameLength].TrimEnd('_');
+        {
+            var id = s[s.LastIndexOf('_')..];
+            s = s[..(MaxBlockNameLength - id.Length)].TrimEnd('_') + id;
+        }
 
         // Names starting with a digit get a letter prefix.
         if (char.IsDigit(s[0]))
