@@ -27,9 +27,9 @@ internal static class MepDwgExportCoordinator
         using (Transaction t = new Transaction(doc, "BrariTro export views"))
         {
             t.Start();
-            var make = ExportViewFactory.CreateIsolatedExportViews(doc, contextView, isolateIds);
-            view3d = make.View3d;
-            viewPlan = make.ViewPlan;
+            var views = ExportViewFactory.CreateIsolatedExportViews(doc, contextView, isolateIds);
+            view3d = views.View3d;
+            viewPlan = views.ViewPlan;
             t.Commit();
         }
 
@@ -45,18 +45,18 @@ internal static class MepDwgExportCoordinator
             using DWGExportOptions templateOptions = CreateTemplateOptions(doc);
             // Each option set copies the template, so the layer mapping from CreateTemplateOptions
             // carries over.
-            using var proPlanOptions = new DWGExportOptions(templateOptions);
-            proPlanOptions.ExportOfSolids = SolidGeometry.ACIS;
-            proPlanOptions.MergedViews = false;
-            proPlanOptions.PreserveCoincidentLines = true;
+            using var options3d = new DWGExportOptions(templateOptions);
+            options3d.ExportOfSolids = SolidGeometry.ACIS;
+            options3d.MergedViews = false;
+            options3d.PreserveCoincidentLines = true;
 
-            using var proIsoOptions = new DWGExportOptions(templateOptions);
-            proIsoOptions.ExportOfSolids = SolidGeometry.Polymesh;
-            proIsoOptions.MergedViews = false;
-            proIsoOptions.PreserveCoincidentLines = true;
+            using var planOptions = new DWGExportOptions(templateOptions);
+            planOptions.ExportOfSolids = SolidGeometry.Polymesh;
+            planOptions.MergedViews = false;
+            planOptions.PreserveCoincidentLines = true;
 
-            var plView = new List<ElementId> { view3d.Id };
-            var isoView = new List<ElementId> { viewPlan.Id };
+            var views3d = new List<ElementId> { view3d.Id };
+            var planViews = new List<ElementId> { viewPlan.Id };
 
             var uiApp = new UIApplication(doc.Application);
             EventHandler<Autodesk.Revit.UI.Events.DialogBoxShowingEventArgs> onDialog = OnExportTemporaryViewModesDialog;
@@ -64,9 +64,9 @@ internal static class MepDwgExportCoordinator
             uiApp.DialogBoxShowing += onDialog;
             try
             {
-                bool viewPlOk = Mep3dExporter.Export(doc, outputFolder, exportBaseName, plView, proPlanOptions);
-                bool viewIsoOk = doc.Export(outputFolder, exportBaseName, isoView, proIsoOptions);
-                return viewPlOk & viewIsoOk;
+                bool export3dOk = Mep3dExporter.Export(doc, outputFolder, exportBaseName, views3d, options3d);
+                bool planOk = doc.Export(outputFolder, exportBaseName, planViews, planOptions);
+                return export3dOk & planOk;
             }
             finally
             {

@@ -136,8 +136,8 @@ internal static class MepDwgExportService
         if (string.IsNullOrWhiteSpace(title))
             return "RevitProject";
         var invalid = Path.GetInvalidFileNameChars();
-        var sb = new string(title.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
-        return string.IsNullOrEmpty(sb) ? "RevitProject" : sb;
+        var sanitized = new string(title.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
+        return string.IsNullOrEmpty(sanitized) ? "RevitProject" : sanitized;
     }
 
     private static MepDwgExportResult Failed(string dwgPath, string error) => new()
