@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using RvtToCAD.BrariTro;
 
 namespace RvtToCAD.BrariTro;
 

@@ -363,9 +363,9 @@ internal static class Dwg2dPostProcessor
         IReadOnlyList<Entity> worldEntities,
         BlockRecord newBlock)
     {
-        var forInsert = newBlock.Entities.FirstOrDefault(e => e.Layer != null);
-        if (forInsert?.Layer != null)
-            return forInsert.Layer;
+        var fromBlock = newBlock.Entities.FirstOrDefault(e => e.Layer != null);
+        if (fromBlock?.Layer != null)
+            return fromBlock.Layer;
 
         var fromGroup = worldEntities.FirstOrDefault(e => e.Layer != null);
         if (fromGroup?.Layer != null)
@@ -481,7 +481,7 @@ internal static class Dwg2dPostProcessor
 
     private static bool IsOnBackgroundLayer(Entity entity)
     {
-        return entity.Layer?.Name.Equals("BACKGROUND", StringComparison.OrdinalIgnoreCase) == true;
+        return entity.Layer?.Name.Equals(DwgLayerConfigurator.BackgroundLayerName, StringComparison.OrdinalIgnoreCase) == true;
     }
 
     private static int StripBackgroundXData(CadDocument doc)

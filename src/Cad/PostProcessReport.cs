@@ -1,5 +1,3 @@
-using Autodesk.Revit.DB;
-
 namespace RvtToCAD.Cad
 {
     /// <summary>Counters of what the DWG post-processing did.</summary>

@@ -22,8 +22,7 @@ internal static class RevitElementIdScanner
 
     internal static bool HasRevitXData(Entity entity)
     {
-        var data = TryGetRevitData(entity);
-        return data != null;
+        return TryGetRevitData(entity) != null;
     }
 
     /// <summary>

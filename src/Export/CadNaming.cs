@@ -40,7 +40,7 @@ internal static class CadNaming
         {
             if (char.IsControl(ch) || char.IsWhiteSpace(ch))
                 sb.Append('_');
-            else if (ch is '"' || ch is '\'' or '<' or '>' or ',' or '/' or ':' or ';' or '?' or '=' or '*'
+            else if (ch is '"' or '\'' or '<' or '>' or ',' or '/' or ':' or ';' or '?' or '=' or '*'
                          or '[' or ']' or '{' or '}' or '|' or '\\' or '`')
                 sb.Append('_');
             else

@@ -25,7 +25,7 @@ namespace RvtToCAD.Sprinkler
         /// <summary>
         /// Gets the axis-aligned bounding box of the obstruction.
         /// </summary>
-        internal required Autodesk.Revit.DB.Outline Bounds { get; init; }
+        internal required Outline Bounds { get; init; }
 
         /// <summary>
         /// Returns true if the given point lies within the obstruction bounding
