@@ -1,9 +1,5 @@
-#nullable enable
-// Sprinkler/ComplianceFinding.cs
-//
 // A single human-readable result of a compliance check: severity, code and
 // message.
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     /// <summary>
@@ -14,4 +10,3 @@ namespace RvtToCAD.Sprinkler
         string Code,
         string Message);
 }
-#pragma warning restore SA1636

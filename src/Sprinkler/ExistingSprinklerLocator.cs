@@ -1,15 +1,7 @@
-#nullable enable
-// Sprinkler/ExistingSprinklerLocator.cs
-//
 // Collects the point (LocationPoint or bounding box center) of every
 // sprinkler FamilyInstance already present inside a room. Only heads in the
 // main model or a primary design option are counted and, when the room has a
 // phase, only heads that exist or are new in that phase.
-//
-// Dependencies:  Autodesk.Revit.DB (Document, FilteredElementCollector,
-//                FamilyInstance, BuiltInCategory, LocationPoint, XYZ),
-//                Autodesk.Revit.DB.Architecture (Room)
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     using System;
@@ -140,4 +132,3 @@ namespace RvtToCAD.Sprinkler
         }
     }
 }
-#pragma warning restore SA1636

@@ -1,11 +1,5 @@
-#nullable enable
-// Sprinkler/GridSizing.cs
-//
 // Helpers for sizing the sprinkler placement grid. Computes the spacing
 // limit and balanced cols/rows from the rule's min/max spacing.
-//
-// Dependencies:  System.Math
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     using System;
@@ -137,4 +131,3 @@ namespace RvtToCAD.Sprinkler
         }
     }
 }
-#pragma warning restore SA1636

@@ -1,11 +1,5 @@
-#nullable enable
-// Sprinkler/ObstructionAnalysis.cs
-//
 // Obstruction zones that sprinkler heads must stay out of, and the result of
 // an obstruction scan. The containment test is horizontal only; Z is ignored.
-//
-// Dependencies:  Autodesk.Revit.DB (Outline, XYZ)
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     using System;
@@ -52,4 +46,3 @@ namespace RvtToCAD.Sprinkler
         internal IReadOnlyList<ComplianceFinding> Findings { get; init; } = Array.Empty<ComplianceFinding>();
     }
 }
-#pragma warning restore SA1636

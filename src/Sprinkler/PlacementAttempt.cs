@@ -1,10 +1,4 @@
-#nullable enable
-// Sprinkler/PlacementAttempt.cs
-//
 // Per-candidate record of a sprinkler placement attempt.
-//
-// Dependencies:  Autodesk.Revit.DB (XYZ)
-#pragma warning disable SA1649
 namespace RvtToCAD.Sprinkler
 {
     using Autodesk.Revit.DB;
@@ -18,4 +12,3 @@ namespace RvtToCAD.Sprinkler
         bool Success,
         string Reason);
 }
-#pragma warning restore SA1649

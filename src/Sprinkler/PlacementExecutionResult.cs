@@ -1,11 +1,5 @@
-#nullable enable
-// Sprinkler/PlacementExecutionResult.cs
-//
 // Aggregated output of a sprinkler placement run: the number of heads placed,
 // the number that failed, and the per-candidate attempts.
-//
-// Dependencies:  Sprinkler.PlacementAttempt
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     using System.Collections.Generic;
@@ -26,4 +20,3 @@ namespace RvtToCAD.Sprinkler
         internal required IReadOnlyList<PlacementAttempt> Attempts { get; init; }
     }
 }
-#pragma warning restore SA1636

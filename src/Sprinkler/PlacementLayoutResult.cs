@@ -1,11 +1,5 @@
-#nullable enable
-// Sprinkler/LayoutRasterValidator.cs
-//
 // Result of a sprinkler layout pass: the validated head positions, the
 // findings, and the coverage sample counts.
-//
-// Dependencies:  Sprinkler.ComplianceFinding, Autodesk.Revit.DB (XYZ)
-#pragma warning disable SA1636
 namespace RvtToCAD.Sprinkler
 {
     using System.Collections.Generic;
@@ -38,4 +32,3 @@ namespace RvtToCAD.Sprinkler
         internal required int ExistingSprinklerCount { get; init; }
     }
 }
-#pragma warning restore SA1636
